@@ -73,7 +73,7 @@ public static partial class Importer
             {
                 // Every remembered device is saved first, so the later sources can find it by
                 // instance id or serial.
-                var (device, _) = db.SaveDevice(u, 0);
+                var (device, _, _) = db.SaveDevice(u, 0);
                 byInstance[u.InstanceId] = device.Id;
                 // Only real serials are mapped; a serial Windows generated would not identify the
                 // same device under USBSTOR.

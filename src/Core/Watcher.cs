@@ -289,7 +289,7 @@ public sealed class Watcher
             var settings = _db.LoadSettings();
             if (session.Locked)
                 _db.AddFlag(ts, device.Id, session.Id, "locked", device.Display + " was connected while the PC was locked.");
-            if (settings.Unusual(ts))
+            if (src == "live" && settings.Unusual(ts))
                 _db.AddFlag(ts, device.Id, session.Id, "unusual_hours", $"{device.Display} was connected at {Fmt.Local(ts):HH:mm}.");
             Judge(live, added, settings);
             if (src != "live")
