@@ -126,15 +126,15 @@ public sealed class LicencePage : PageBase
         _state.Text = Licensing.ShortLabel(s);
         // Green only for an active licence; a state that can still run uses the accent colour,
         // anything that has stopped uses the warning colour.
-        _state.Foreground = s.State == LicenceState.Active ? Kit.Good : s.CanRun ? Kit.Accent : Kit.Watch;
+        _state.Foreground = s.State == LicenceState.Licensed ? Kit.Good : s.CanRun ? Kit.Accent : Kit.Watch;
 
-        // Any state besides Trial, TrialEnded and Active falls into the last arm, which adds the
+        // Any state besides Trial, TrialExpired and Licensed falls into the last arm, which adds the
         // server's message to the stopped notice.
         _message.Text = s.State switch
         {
             LicenceState.Trial => "Everything works during the trial. When it ends, Portside stops until a licence key is entered.",
-            LicenceState.TrialEnded => "The trial has ended, so Portside has stopped: it is not logging USB devices or sending alerts. Enter a licence key to start it again. Everything recorded so far is kept.",
-            LicenceState.Active => s.Message,
+            LicenceState.TrialExpired => "The trial has ended, so Portside has stopped: it is not logging USB devices or sending alerts. Enter a licence key to start it again. Everything recorded so far is kept.",
+            LicenceState.Licensed => s.Message,
             _ => s.Message + " Portside has stopped until this is sorted out; everything recorded so far is kept."
         };
 
