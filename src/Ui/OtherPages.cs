@@ -25,10 +25,10 @@ using System.Windows.Controls;
 public sealed class ControlsPage : PageBase
 {
     readonly StackPanel _eject = new();
-    readonly TextBlock _policyState = Kit.T("", 13.5, Strong: true, Wrap: true),
-                       _policyNote = Kit.T("", 12.5, Foreground: Kit.Dim, Wrap: true);
+    readonly TextBlock _policyState = Kit.T("", 13.5, bold: true, wrap: true),
+                       _policyNote = Kit.T("", 12.5, fg: Kit.Dim, wrap: true);
     readonly Button _block = new() { MinWidth = 150 }, _readOnly = new() { MinWidth = 150 };
-    readonly TextBlock _blockText = Kit.T("", 13, Wrap: true), _readOnlyText = Kit.T("", 13, Wrap: true);
+    readonly TextBlock _blockText = Kit.T("", 13, wrap: true), _readOnlyText = Kit.T("", 13, wrap: true);
     readonly Dictionary<string, string> _ejectNotes = new();
     /// <summary>
     /// Read once when the page is built; from then on it is refreshed only by the timed reread in
@@ -57,16 +57,16 @@ public sealed class ControlsPage : PageBase
             Kit.Titled("Safely eject a storage device", Kit.Stack(10,
                 _eject,
                 Kit.T("This is the same request as Windows' own \"Safely remove hardware\". If Windows refuses, Portside names the program that is holding the drive open when Windows says which it is.",
-                    12, Foreground: Kit.Faint, Wrap: true))),
+                    12, fg: Kit.Faint, wrap: true))),
             Kit.Titled("USB storage switches", Kit.Stack(0,
                 _policyState,
                 new Border { Height = 14 }, Row(_blockText, _block), Row(_readOnlyText, _readOnly), _policyNote,
                 new Border { Height = 10 },
                 Kit.T("Both switches set Windows' own policy for removable disks (\"Removable Disks: Deny read access\" and \"Deny write access\"), for every user of this PC. Keyboards, mice, phones, audio devices and everything else that is not a removable disk are never affected.",
-                    12, Foreground: Kit.Faint, Wrap: true),
+                    12, fg: Kit.Faint, wrap: true),
                 new Border { Height = 6 },
                 Kit.T("Changing the policy needs an administrator, so Windows shows its approval prompt each time; Portside never goes around it. Before its first change Portside records the setting that was there, and switching both off puts that back exactly. A drive that is already plugged in may need to be unplugged and plugged in again before the change applies to it.",
-                    12, Foreground: Kit.Faint, Wrap: true))));
+                    12, fg: Kit.Faint, wrap: true))));
     }
 
     /// <summary>
@@ -109,7 +109,7 @@ public sealed class ControlsPage : PageBase
         if (storage.Count == 0)
         {
             _eject.Children.Add(Kit.T("No storage device is attached.",
-                13, Foreground: Kit.Dim));
+                13, fg: Kit.Dim));
             return;
         }
         foreach (var a in storage)
@@ -119,7 +119,7 @@ public sealed class ControlsPage : PageBase
             // Notes are keyed by instance id and outlive each rebuild, so the last eject result
             // stays beside its drive when the list is redrawn after a revision change.
             var note = Kit.T(_ejectNotes!.GetValueOrDefault(a.InstanceId, ""), 12.5,
-                Foreground: Kit.Bad, Wrap: true);
+                fg: Kit.Bad, wrap: true);
             note.Margin = new Thickness(14, 0, 0, 0);
             // The variable is declared before it is assigned so the click handler can refer to its
             // own button to disable and re-enable it.
@@ -240,8 +240,8 @@ public sealed class SettingsPage : PageBase
         _autostart = Kit.Check("Start Portside in the notification area when I sign in");
     readonly TextBox _percent = new() { Width = 52 }, _quietFrom = new() { Width = 46 },
         _quietTo = new() { Width = 46 };
-    readonly TextBlock _saved = Kit.T("", 12.5, Foreground: Kit.Good, Wrap: true),
-        _importNote = Kit.T("", 12.5, Foreground: Kit.Dim, Wrap: true);
+    readonly TextBlock _saved = Kit.T("", 12.5, fg: Kit.Good, wrap: true),
+        _importNote = Kit.T("", 12.5, fg: Kit.Dim, wrap: true);
     /// <summary>
     /// One pill per entry of ThemeNames, in the same order; PickTheme's index is used directly as
     /// an index into that array.
@@ -290,17 +290,17 @@ public sealed class SettingsPage : PageBase
                 Line(_new), Line(_security), Line(_locked), Line(_disconnect),
                 Line(_full, _percent, "percent used"),
                 Kit.T("Each alert can be switched off by itself. Whatever is switched off here is still recorded " +
-                      "in the history and, where it applies, on the Flagged page.", 12, Foreground: Kit.Faint, Wrap: true))),
+                      "in the history and, where it applies, on the Flagged page.", 12, fg: Kit.Faint, wrap: true))),
             Kit.Titled("Unusual hours", Kit.Stack(0,
                 Line("A device connected from", _quietFrom, ":00 until", _quietTo, ":00 is put on the Flagged page."),
-                Kit.T("Hours of the day, 0 to 23. Make both the same to switch this off.", 12, Foreground: Kit.Faint, Wrap: true))),
+                Kit.T("Hours of the day, 0 to 23. Make both the same to switch this off.", 12, fg: Kit.Faint, wrap: true))),
             Kit.Row(14, [0.3, 2], save, _saved),
             Kit.Titled("Windows' records of earlier devices", Kit.Stack(8, _import, _importNote)),
             Kit.Titled("Appearance", _themes),
             Kit.Titled("Start-up", Kit.Stack(8, _autostart,
                 Kit.T("Portside logs and alerts only while it is running in the notification area. A device plugged in " +
                       "and taken out again while it is closed is not in the history; a device still attached when it " +
-                      "starts is picked up with the arrival time Windows recorded.", 12, Foreground: Kit.Faint, Wrap: true))),
+                      "starts is picked up with the arrival time Windows recorded.", 12, fg: Kit.Faint, wrap: true))),
             Kit.Titled("About this installation", _about));
     }
 
@@ -409,7 +409,7 @@ public sealed class SettingsPage : PageBase
             ["Sources read", import == null ? "Not read yet"
                 : $"USB and USBSTOR device registry through SetupAPI ({import.Devices:N0} devices); " +
                   $"setupapi.dev.log ({import.SetupLogNote}); Kernel-PnP event log ({import.EventLogNote})"],
-            ["USB ID list", $"{UsbIds.Vendors:N0} vendors, bundled with the app (usb.ids, version 2026.06.26)"],
+            ["USB ID list", $"{UsbIds.Vendors:N0} vendors, bundled with the app (usb.ids, version 2025.07.26)"],
             ["Kept for", "Ever. Nothing is deleted."],
             ["Stays on this PC", "Everything. The only network use is the licence check and the update check with the Mintmark store."],
             ["Data file", Paths.DbFile],
