@@ -103,7 +103,7 @@ public sealed class WatcherTests
 
         // A plain new device is announced at its first rescan.
         Machine.Plug(plain, true);
-        Running.Until(() => Watch(run, "new") is not null);
+        Running.Until(() => Queued(run, "new") is not null);
         var device = t.Db.DeviceByKey("FFFE:0001:P1")!;
         Assert.Equal(4, t.Db.Flags().Count);
 
@@ -112,10 +112,10 @@ public sealed class WatcherTests
         Machine.Plug(plain, false);
         Running.Until(() => t.Db.OpenSessions().Count == 2);
         Assert.Equal("live", SessionOf(t.Db, "FFFE:0001:P1").DisconnectSrc);
-        Running.Until(() => Watch(run, "disconnect") is not null);
+        Running.Until(() => Queued(run, "disconnect") is not null);
     }
 
-    private static Alert? Watch(Running run, string type) => run.Watch.Alerts.FirstOrDefault(a => a.Type == type);
+    private static Alert? Queued(Running run, string type) => run.Watch.Alerts.FirstOrDefault(a => a.Type == type);
 
     [Fact]
     public void A_later_start_closes_what_went_and_opens_what_came_at_windows_times()
