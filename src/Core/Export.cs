@@ -125,7 +125,7 @@ public static class Export
                 ImportRow.Say(r.What), Time(r.Ts), "", "",
                 d.Display, d.Vendor, Kind.Describe(d.Kind, d.Functions, d.Detail),
                 d.Vid, d.Pid, d.Serial,
-                "", "", "", "", "", r.Detail, "", "", "", "",
+                "", "", "", "", "", "", r.Detail, "", "", "",
                 r.Source, "",
             ]);
         }
