@@ -409,8 +409,12 @@ public sealed class Watcher
             {
                 var (device, _, added) = _db.SaveDevice(info, Fmt.Now);
                 live.Device = device;
-                Merge(live.Session, info);
-                _db.UpdateSession(live.Session);
+                // Under the session's lock, because an eject samples the same volumes on the window's thread.
+                lock (live)
+                {
+                    Merge(live.Session, info);
+                    _db.UpdateSession(live.Session);
+                }
                 Judge(live, added, settings);
             }
             // This runs even when the reading fails, so a new device is still announced at the
@@ -498,7 +502,8 @@ public sealed class Watcher
         var changed = false;
         foreach (var live in lives.Where(l => l.Session.Volumes.Count > 0))
         {
-            changed |= Sample(live);
+            lock (live)
+                changed |= Sample(live);
             var full = live.Session.Volumes
                 .Where(v => v.Capacity > 0 && v.UsedPercent >= settings.NearlyFullPercent).ToList();
             // The nearly-full warning is decided at most once per session. FullSaid is set even
@@ -582,8 +587,15 @@ public sealed class Watcher
         if (live is null)
             return (false, "That device is no longer attached.");
 
-        Sample(live);
-        var (ok, error) = Ejector.Eject(instanceId, live.Session.Volumes.Select(v => v.Letter).ToList());
+        // This runs on the window's side, so the volumes are read under the lock the watcher
+        // thread takes to merge and sample them.
+        List<string> letters;
+        lock (live)
+        {
+            Sample(live);
+            letters = live.Session.Volumes.Select(v => v.Letter).ToList();
+        }
+        var (ok, error) = Ejector.Eject(instanceId, letters);
         if (ok)
             live.Ejected = true;
         Log.Write("Eject " + live.Device.Display + ": " + (ok ? "done" : error));
