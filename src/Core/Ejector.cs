@@ -61,7 +61,7 @@ public static class Ejector
 
     /// <summary>
     /// The program Windows named in the Kernel-PnP log entry (event 225)
-    /// it wrote when the eject was refused.
+    /// it wrote when the eject of this device was refused.
     /// </summary>
     private static string? Holder(string instanceId, DateTime sinceUtc)
     {
@@ -77,6 +77,8 @@ public static class Ejector
                     using (e)
                     {
                         var values = e.Properties.Select(p => p.Value?.ToString() ?? "").ToList();
+                        // An entry about another device's eject says nothing of this one.
+                        if (!values.Contains(instanceId, StringComparer.OrdinalIgnoreCase)) continue;
                         // Only entries that name an .exe are used; the first such value is the
                         // program.
                         if (values.FirstOrDefault(v => v.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) is not { } app) continue;
