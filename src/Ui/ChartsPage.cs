@@ -84,8 +84,8 @@ public sealed class ChartsPage : PageBase
 
         // The day, clipped to now if it is today, so the bars do not run past the present.
         var start = Fmt.Unix(_day);
-        // One day in milliseconds, measured from local midnight.
-        var dayEnd = start + 86_400_000;
+        // The next local midnight, so a day on which the clocks change keeps its 23 or 25 hours.
+        var dayEnd = Fmt.Unix(_day.AddDays(1));
         _dayText.Text = _day == DateTime.Today ? "Today, " + _day.ToString("d MMM") : _day.ToString("ddd d MMM yyyy");
 
         // The end bound is inclusive, so subtracting one excludes sessions that start exactly at

@@ -22,7 +22,7 @@ public sealed class DayTimeline : Chart
     public sealed record Bar(long From, long To, bool Open, string Note);
 
     List<Row> _rows = new();
-    long _start, _now;                 // the day being shown, and the moment that is "now"
+    long _start, _end, _now;           // the day being shown, midnight to midnight, and the moment that is "now"
     public Action<long>? Click;
     long _overDevice;                  // the device under the pointer, for the click
 
@@ -36,6 +36,7 @@ public sealed class DayTimeline : Chart
     {
         _rows = rows;
         _start = Fmt.Unix(day.Date);
+        _end = Fmt.Unix(day.Date.AddDays(1));
         _now = now;
         // An empty day still keeps one row of height, so the "nothing plugged in" line has
         // somewhere to sit.
@@ -51,8 +52,8 @@ public sealed class DayTimeline : Chart
 
         double left = LeftPad, right = w - 10, pw = right - left;
         // Times are in milliseconds, and anything outside the day is clamped to its edges. With a
-        // 600-pixel plot, 06:00 lands 150 pixels in.
-        double X(long t) => left + Math.Clamp((t - _start) / 86_400_000.0, 0, 1) * pw;
+        // 600-pixel plot, 06:00 lands 150 pixels in (on a day the clocks do not change).
+        double X(long t) => left + Math.Clamp((t - _start) / (double)(_end - _start), 0, 1) * pw;
         var hour = new Pen(Kit.Line, 1);
 
         // Hours. Every three hours is a line and a label; hourly would turn into a fence post.
@@ -60,7 +61,7 @@ public sealed class DayTimeline : Chart
         {
             // Rounding and then adding half a pixel puts a 1-pixel line on a single device pixel
             // instead of blurring it across two.
-            double x = Math.Round(left + hh / 24.0 * pw) + .5;
+            double x = Math.Round(X(Fmt.Unix(Fmt.Local(_start).AddHours(hh)))) + .5;
             dc.DrawLine(hour, new Point(x, Top - 4), new Point(x, h - 6));
             var t = Text($"{hh:00}:00", Kit.Dim);
             // The label is pulled left when centring it would run past the right edge, as 24:00
@@ -69,7 +70,7 @@ public sealed class DayTimeline : Chart
         }
 
         // The present, while the day shown is today.
-        if (_now >= _start && _now < _start + 86_400_000L)
+        if (_now >= _start && _now < _end)
         {
             double x = Math.Round(X(_now)) + .5;
             dc.DrawLine(new Pen(Kit.Accent, 1) { DashStyle = DashStyles.Dash }, new Point(x, Top - 4), new Point(x, h - 6));
