@@ -76,16 +76,17 @@ public sealed class DayTimeline : Chart
             dc.DrawLine(new Pen(Kit.Accent, 1) { DashStyle = DashStyles.Dash }, new Point(x, Top - 4), new Point(x, h - 6));
         }
 
+        // The hovered device is worked out again on every render, so a click goes to whatever row
+        // was drawn under the pointer last; an empty day has none.
+        _overDevice = 0;
         if (_rows.Count == 0)
         {
             var t = Text("Nothing was plugged in on this day, as far as Portside recorded", Kit.Faint, 12);
             dc.DrawText(t, new Point(left + (pw - t.Width) / 2, 28));
+            Cursor = Cursors.Arrow;
             return;
         }
 
-        // The hovered device is worked out again on every render, so a click goes to whatever row
-        // was drawn under the pointer last.
-        _overDevice = 0;
         string[]? tipLines = null;
 
         for (int r = 0; r < _rows.Count; r++)
