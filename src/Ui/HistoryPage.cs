@@ -102,9 +102,10 @@ public sealed class HistoryPage : PageBase
         foreach (Device d in devices.OrderBy(d => d.Display, StringComparer.CurrentCultureIgnoreCase))
             _device.Items.Add(new ComboBoxItem { Content = d.Display + (d.HasSerial ? "" : "  (no serial)"), Tag = d.Id });
         // The chosen device is selected again by id. If it no longer exists, the list falls back
-        // to "All devices", but _deviceId keeps its old value.
+        // to "All devices", and the rows follow the list.
         _device.SelectedItem = _device.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (long)i.Tag! == _deviceId)
                                ?? _device.Items[0];
+        _deviceId = (long)((ComboBoxItem)_device.SelectedItem).Tag!;
         _filling = false;
 
         // Period 0 means no lower bound and 1 means since local midnight. Any other value counts
