@@ -173,7 +173,7 @@ public sealed class Db : IDisposable
 
     public List<Device> Devices(long now) => Query(
         $"""
-        SELECT d.id, d.key, d.vid, d.pid, d.serial, d.has_serial, d.name, d.label, d.vendor, d.kind, d.functions, d.detail, d.status, d.alert_disconnect, d.first_seen, d.first_installed, d.last_seen, (SELECT COUNT(*) FROM sessions s WHERE s.device_id = d.id),
+        SELECT {DeviceCols}, (SELECT COUNT(*) FROM sessions s WHERE s.device_id = d.id),
             (SELECT COALESCE(SUM(COALESCE(s.disconnect_ts, @now) - s.connect_ts), 0) FROM sessions s WHERE s.device_id = d.id),
             (SELECT COUNT(*) FROM sessions s WHERE s.device_id = d.id AND s.disconnect_ts IS NULL)
         FROM devices d ORDER BY d.last_seen DESC, d.id DESC
@@ -210,7 +210,7 @@ public sealed class Db : IDisposable
             var all = had.Concat(added).ToList();
             // A merge that brings a real function drops the "other" placeholder, but a device
             // whose only function is "other" keeps it so the list is never empty.
-            if (all.Count > 1) all.Remove("other");
+            if (all.Count > 1) all.Remove(Kind.Other);
             // Rebuilding from Kind.All keeps the stored order fixed whatever order functions
             // arrived in, so the same set always writes the same string.
             d.Functions = string.Join(",", Kind.All.Where(all.Contains));

@@ -16,7 +16,7 @@ public sealed class UsbInfo
     public string Vid = "", Pid = "", Serial = "";
     public string Name = "";
     public string Vendor = "";
-    public string Kind = "other";
+    public string Kind = Portside.Core.Kind.Other;
     public string Functions = "";
     public string Detail = "";
     public string Port = "", Hub = "", Speed = "";

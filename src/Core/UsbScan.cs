@@ -32,7 +32,7 @@ public static partial class UsbScan
     /// included.</summary>
     public static UsbInfo? One(string instanceId)
     {
-        if (!IsDevice(instanceId) || Native.CM_Locate_DevNodeW(out var dev, instanceId, 0) != 0) return null;
+        if (!IsDevice(instanceId) || Native.CM_Locate_DevNodeW(out var dev, instanceId, Native.CM_LOCATE_DEVNODE_NORMAL) != Native.CR_SUCCESS) return null;
         return Read(instanceId, dev, true, new Lazy<Dictionary<(uint, uint), List<string>>>(DriveLetters));
     }
 
@@ -49,7 +49,7 @@ public static partial class UsbScan
                 // their own entry in the second loop, and ids without VID and PID have no key to
                 // merge under.
                 if (IsDevice(id) || VidPid().Match(id) is not { Success: true } m ||
-                    Native.CM_Locate_DevNodeW(out uint node, id, 1) != 0) continue;
+                    Native.CM_Locate_DevNodeW(out uint node, id, Native.CM_LOCATE_DEVNODE_PHANTOM) != Native.CR_SUCCESS) continue;
                 // Key is "VID:PID" as matched, so a device read later with upper-cased ids only
                 // finds it when the case agrees.
                 string key = m.Groups[1].Value + ":" + m.Groups[2].Value;
@@ -61,14 +61,14 @@ public static partial class UsbScan
         var list = new List<UsbInfo>();
         foreach (var (id, dev) in Native.Enumerate("USB"))
         {
-            if (!IsDevice(id) || Native.CM_Locate_DevNodeW(out uint node, id, 1) != 0 ||
+            if (!IsDevice(id) || Native.CM_Locate_DevNodeW(out uint node, id, Native.CM_LOCATE_DEVNODE_PHANTOM) != Native.CR_SUCCESS ||
                 Read(id, node, false, null) is not { } u) continue;
             if (hid.TryGetValue(u.Vid + ":" + u.Pid, out var fns))
             {
                 var all = Kind.Split(u.Functions).Concat(fns).Distinct().ToList();
                 // "other" is only a placeholder for "nothing found", so it is dropped once any
                 // real function joins it.
-                if (all.Count > 1) all.Remove("other");
+                if (all.Count > 1) all.Remove(Kind.Other);
                 u.Kind = Kind.Pick(all);
                 u.Functions = string.Join(",", Kind.All.Where(all.Contains));
                 // A detail the device found on its own nodes wins over the one merged from its VID
@@ -109,11 +109,11 @@ public static partial class UsbScan
         Classify(devInst, functions, disks, ref detail);
         // Hubs are not walked, otherwise every device behind them would be folded into the hub's
         // functions.
-        if (present && !functions.Contains("hub"))
+        if (present && !functions.Contains(Kind.Hub))
             Walk(devInst, 0, functions, disks, ref detail);
         // An empty set still gets one entry so Kind.Pick and the joined string always have
         // something to show.
-        if (functions.Count == 0) functions.Add("other");
+        if (functions.Count == 0) functions.Add(Kind.Other);
         u.Kind = Kind.Pick(functions);
         // In Kind.All's order rather than discovery order, so the string reads the same
         // way every time.
@@ -138,7 +138,7 @@ public static partial class UsbScan
             // A null or zero Address compares false, leaving Port empty and skipping the speed
             // query.
             u.Port = port > 0 ? $"Port {port}" : "";
-            if (Native.CM_Get_Parent(out uint hub, devInst, 0) == 0)
+            if (Native.CM_Get_Parent(out uint hub, devInst, 0) == Native.CR_SUCCESS)
             {
                 string hubProp = Native.Str(hub, Native.KeyFriendlyName);
                 u.Hub = hubProp != "" ? hubProp : Native.Str(hub, Native.KeyDeviceDesc);
@@ -179,15 +179,15 @@ public static partial class UsbScan
         bool Usb(string code) => compat.Any(c => c.StartsWith("USB\\CLASS_" + code));
         switch (cls)
         {
-            case "KEYBOARD": functions.Add("keyboard"); break;
-            case "MOUSE": functions.Add("mouse"); break;
-            case "DISKDRIVE": functions.Add("storage"); disks?.Add(node); break;
-            case "CDROM": functions.Add("storage"); break;
-            case "WPD" or "ANDROIDUSBDEVICECLASS": functions.Add("phone"); break;
-            case "MEDIA" or "AUDIOENDPOINT": functions.Add("audio"); break;
-            case "IMAGE" or "CAMERA": functions.Add("camera"); break;
-            case "PRINTER": functions.Add("printer"); break;
-            case "NET": functions.Add("network"); break;
+            case "KEYBOARD": functions.Add(Kind.Keyboard); break;
+            case "MOUSE": functions.Add(Kind.Mouse); break;
+            case "DISKDRIVE": functions.Add(Kind.Storage); disks?.Add(node); break;
+            case "CDROM": functions.Add(Kind.Storage); break;
+            case "WPD" or "ANDROIDUSBDEVICECLASS": functions.Add(Kind.Phone); break;
+            case "MEDIA" or "AUDIOENDPOINT": functions.Add(Kind.Audio); break;
+            case "IMAGE" or "CAMERA": functions.Add(Kind.Camera); break;
+            case "PRINTER": functions.Add(Kind.Printer); break;
+            case "NET": functions.Add(Kind.Network); break;
             case "BLUETOOTH": detail = "Bluetooth adapter"; break;
             case "BIOMETRIC": detail = "Fingerprint reader"; break;
             case "SMARTCARDREADER": detail = "Smart card reader"; break;
@@ -199,23 +199,23 @@ public static partial class UsbScan
         }
         switch (svc)
         {
-            case "USBSTOR" or "UASPSTOR": functions.Add("storage"); break;
-            case "USBHUB3" or "USBHUB": functions.Add("hub"); break;
-            case "USBPRINT": functions.Add("printer"); break;
-            case "USBAUDIO" or "USBAUDIO2": functions.Add("audio"); break;
-            case "USBVIDEO": functions.Add("camera"); break;
-            case "WPDUSB" or "WUDFWPDMTP": functions.Add("phone"); break;
+            case "USBSTOR" or "UASPSTOR": functions.Add(Kind.Storage); break;
+            case "USBHUB3" or "USBHUB": functions.Add(Kind.Hub); break;
+            case "USBPRINT": functions.Add(Kind.Printer); break;
+            case "USBAUDIO" or "USBAUDIO2": functions.Add(Kind.Audio); break;
+            case "USBVIDEO": functions.Add(Kind.Camera); break;
+            case "WPDUSB" or "WUDFWPDMTP": functions.Add(Kind.Phone); break;
             case "BTHUSB": detail = "Bluetooth adapter"; break;
         }
         // The compatible-ID class number is what Windows itself binds class drivers by.
-        if (Usb("08")) functions.Add("storage");
-        if (Usb("09")) functions.Add("hub");
-        if (Usb("07")) functions.Add("printer");
-        if (Usb("01")) functions.Add("audio");
-        if (Usb("0E") || Usb("06")) functions.Add("camera");
-        if (Usb(@"E0&SUBCLASS_01&PROT_03") || Usb(@"02&SUBCLASS_06") || Usb(@"EF&SUBCLASS_04")) functions.Add("network");
-        if (Usb(@"03&SUBCLASS_01&PROT_01")) functions.Add("keyboard");
-        if (Usb(@"03&SUBCLASS_01&PROT_02")) functions.Add("mouse");
+        if (Usb("08")) functions.Add(Kind.Storage);
+        if (Usb("09")) functions.Add(Kind.Hub);
+        if (Usb("07")) functions.Add(Kind.Printer);
+        if (Usb("01")) functions.Add(Kind.Audio);
+        if (Usb("0E") || Usb("06")) functions.Add(Kind.Camera);
+        if (Usb(@"E0&SUBCLASS_01&PROT_03") || Usb(@"02&SUBCLASS_06") || Usb(@"EF&SUBCLASS_04")) functions.Add(Kind.Network);
+        if (Usb(@"03&SUBCLASS_01&PROT_01")) functions.Add(Kind.Keyboard);
+        if (Usb(@"03&SUBCLASS_01&PROT_02")) functions.Add(Kind.Mouse);
     }
 
     private static Dictionary<(uint, uint), List<string>> DriveLetters()

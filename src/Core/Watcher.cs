@@ -193,7 +193,7 @@ public sealed class Watcher
     /// <summary>The time Windows recorded for the device's last removal, if it still knows the device.</summary>
     private static long? RemovalDate(string instanceId)
     {
-        if (Native.CM_Locate_DevNodeW(out var devInst, instanceId, 1) != 0)
+        if (Native.CM_Locate_DevNodeW(out var devInst, instanceId, Native.CM_LOCATE_DEVNODE_PHANTOM) != Native.CR_SUCCESS)
             return null;
         return Native.Date(devInst, Native.KeyLastRemovalDate);
     }
@@ -237,7 +237,7 @@ public sealed class Watcher
                 // A new volume belongs to one of the attached devices: read again those that may carry one.
                 lock (_gate)
                     foreach (var (id, l) in _live)
-                        if (l.Device.Functions.Contains("storage") || l.Device.Kind == "other")
+                        if (l.Device.Functions.Contains(Kind.Storage) || l.Device.Kind == Kind.Other)
                             _rescans.Add((work.Ts + 1500, id));
                 break;
         }
@@ -259,7 +259,7 @@ public sealed class Watcher
             InstanceId = instanceId, Vid = vid, Pid = pid,
             HasSerial = !generated, Serial = generated ? "" : parts[2],
             Vendor = UsbIds.Vendor(vid), Name = UsbIds.Product(vid, pid),
-            Functions = "other",
+            Functions = Kind.Other,
         };
     }
 
@@ -288,9 +288,9 @@ public sealed class Watcher
         {
             var settings = _db.LoadSettings();
             if (session.Locked)
-                _db.AddFlag(ts, device.Id, session.Id, "locked", device.Display + " was connected while the PC was locked.");
+                _db.AddFlag(ts, device.Id, session.Id, FlagKind.Locked, device.Display + " was connected while the PC was locked.");
             if (src == "live" && settings.Unusual(ts))
-                _db.AddFlag(ts, device.Id, session.Id, "unusual_hours", $"{device.Display} was connected at {Fmt.Local(ts):HH:mm}.");
+                _db.AddFlag(ts, device.Id, session.Id, FlagKind.Unusual, $"{device.Display} was connected at {Fmt.Local(ts):HH:mm}.");
             Judge(live, added, settings);
             if (src != "live")
                 Announce(live, settings);
@@ -309,7 +309,7 @@ public sealed class Watcher
 
         // The locked-storage alert is decided once per session. The flag is set even when the
         // alert is off, so turning it on later does not fire for the same session.
-        if (session.Locked && functions.Contains("storage") && !live.LockedStorageSaid)
+        if (session.Locked && functions.Contains(Kind.Storage) && !live.LockedStorageSaid)
         {
             live.LockedStorageSaid = true;
             if (settings.AlertLockedStorage)
@@ -325,14 +325,14 @@ public sealed class Watcher
         {
             // SecuritySaid.Add returns false for a function already reported, so each of keyboard
             // and network is flagged at most once per session.
-            if (f is not ("keyboard" or "network") || !live.SecuritySaid.Add(f)) continue;
-            var typing = f == "keyboard" && functions.Contains("storage");
+            if (f is not (Kind.Keyboard or Kind.Network) || !live.SecuritySaid.Add(f)) continue;
+            var typing = f == Kind.Keyboard && functions.Contains(Kind.Storage);
             if (typing)
-                _db.AddFlag(session.ConnectTs, device.Id, session.Id, "storage_keyboard",
+                _db.AddFlag(session.ConnectTs, device.Id, session.Id, FlagKind.StorageKeyboard,
                     device.Display + " is a storage device that also presents itself as a keyboard. A stick that types by itself is a known attack.");
             else
-                _db.AddFlag(session.ConnectTs, device.Id, session.Id, f == "keyboard" ? "new_keyboard" : "new_network",
-                    f == "keyboard"
+                _db.AddFlag(session.ConnectTs, device.Id, session.Id, f == Kind.Keyboard ? FlagKind.NewKeyboard : FlagKind.NewNetwork,
+                    f == Kind.Keyboard
                         ? device.Display + " is a keyboard this PC has not seen before."
                         : device.Display + " is a network adapter this PC has not seen before.");
 
@@ -344,11 +344,11 @@ public sealed class Watcher
                 {
                     Type = "security", DeviceId = device.Id, Actions = true,
                     Title = typing ? "Security notice: storage device acting as a keyboard"
-                        : f == "keyboard" ? "Security notice: new keyboard connected"
+                        : f == Kind.Keyboard ? "Security notice: new keyboard connected"
                         : "Security notice: new network adapter connected",
                     Message = typing
                         ? device.Display + " is a storage device that also presents itself as a keyboard. A stick that types by itself is a known attack. Unplug it unless you expected this."
-                        : f == "keyboard"
+                        : f == Kind.Keyboard
                             ? device.Display + " can type on this PC (" + Kind.Describe(device.Kind, device.Functions, device.Detail) + "). If you did not plug in a keyboard, unplug it."
                             : device.Display + " can carry this PC's network traffic. If you did not plug in a network adapter, unplug it.",
                 });
@@ -358,9 +358,9 @@ public sealed class Watcher
         // Covers storage appearing after the keyboard was already seen. The "storage+keyboard" key
         // makes it flag at most once, and only when this pass did not already flag keyboard
         // together with storage.
-        if (added.Contains("storage") && functions.Contains("keyboard") && !added.Contains("keyboard")
+        if (added.Contains(Kind.Storage) && functions.Contains(Kind.Keyboard) && !added.Contains(Kind.Keyboard)
             && live.SecuritySaid.Add("storage+keyboard"))
-            _db.AddFlag(session.ConnectTs, device.Id, session.Id, "storage_keyboard",
+            _db.AddFlag(session.ConnectTs, device.Id, session.Id, FlagKind.StorageKeyboard,
                 device.Display + " is a storage device that also presents itself as a keyboard. A stick that types by itself is a known attack.");
     }
 
