@@ -107,7 +107,7 @@ public static class Policy
             if (value != null)
                 backup.SetValue(name + ".Original", value, disks!.GetValueKind(name));
         }
-        backup.SetValue("SavedAt", System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        backup.SetValue("SavedAt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         Log.Write("USB storage policy: the original setting was recorded before the first change.");
         return backup;
     }
@@ -208,7 +208,7 @@ public static class Policy
         {
             return "Nothing was changed: the administrator prompt was declined.";
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
             Log.Write("USB storage policy, asking for an administrator: " + e.Message);
             return "The administrator prompt could not be shown: " + e.Message;

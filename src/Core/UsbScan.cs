@@ -16,7 +16,7 @@ public static partial class UsbScan
 
     public static bool IsDevice(string instanceId) => DeviceId().IsMatch(instanceId);
 
-    /// <summary>Snapshot 1. What the tree reports right now, with drive letters.</summary>
+    /// <summary>What the tree reports right now, with drive letters.</summary>
     public static List<UsbInfo> Present()
     {
         // Lazy so drive letters are gathered once per snapshot, and only if some present device
@@ -36,12 +36,12 @@ public static partial class UsbScan
         return Read(instanceId, dev, true, new Lazy<Dictionary<(uint, uint), List<string>>>(DriveLetters));
     }
 
-    /// <summary>Snapshot 2. Everything that ever announced itself, live or not. The functions
+    /// <summary>Everything that ever announced itself, live or not. The functions
     /// of the USB and HID nodes that share a device's VID and PID are merged into its own.</summary>
     public static List<UsbInfo> Remembered()
     {
-        var hid = new Dictionary<string, HashSet<string>>(System.StringComparer.OrdinalIgnoreCase);
-        var detail = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+        var hid = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+        var detail = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (string root in new[] { "USB", "HID" })
             foreach (var (id, dev) in Native.Enumerate(root))
             {
@@ -123,7 +123,7 @@ public static partial class UsbScan
         string prop = Native.Str(devInst, Native.KeyManufacturer);
         // Manufacturer strings in parentheses or mentioning "Compatible" are generic driver text,
         // so they are left out rather than shown as a vendor.
-        u.Vendor = vendor != "" ? vendor : prop != "" && !prop.StartsWith('(') && !prop.Contains("Compatible", System.StringComparison.OrdinalIgnoreCase) ? prop : "";
+        u.Vendor = vendor != "" ? vendor : prop != "" && !prop.StartsWith('(') && !prop.Contains("Compatible", StringComparison.OrdinalIgnoreCase) ? prop : "";
         // The disk's friendly name first, without its " USB Device" suffix, then what the
         // device reports over the bus, then the id table, then the device description.
         string busReported = Native.Str(devInst, Native.KeyBusReportedDesc).Trim();
@@ -160,7 +160,7 @@ public static partial class UsbScan
             string id = Native.DeviceId(c);
             // A child that matches the full device pattern is a separate device, e.g. one behind a
             // hub built into a composite; it is listed by itself.
-            if (id.StartsWith("BTH", System.StringComparison.OrdinalIgnoreCase) || IsDevice(id)) continue;
+            if (id.StartsWith("BTH", StringComparison.OrdinalIgnoreCase) || IsDevice(id)) continue;
             Classify(c, functions, disks, ref detail);
             // Depth 0 to 4 gives five levels below the device; deeper nodes are never classified.
             if (depth < 4) Walk(c, depth + 1, functions, disks, ref detail);
@@ -275,17 +275,17 @@ public static partial class UsbScan
             {
                 // Opened with GENERIC_WRITE, read and write sharing and OPEN_EXISTING; a hub path
                 // that will not open is skipped for the next one.
-                using var h = Native.CreateFileW(hubPath, 0x40000000u, 3u, System.IntPtr.Zero, 3u, 0u, System.IntPtr.Zero);
+                using var h = Native.CreateFileW(hubPath, 0x40000000u, 3u, IntPtr.Zero, 3u, 0u, IntPtr.Zero);
                 if (h.IsInvalid) continue;
                 byte[] buf = new byte[16];
                 // Request layout: port at 0, the structure length 16 at 4, the protocol at 8 and
                 // the returned flags at 12.
-                System.BitConverter.GetBytes(port).CopyTo(buf, 0);
-                System.BitConverter.GetBytes(16).CopyTo(buf, 4);
-                System.BitConverter.GetBytes(4).CopyTo(buf, 8); // USB 3.0 protocol
-                if (Native.DeviceIoControl(h, 0x22045C, buf, buf.Length, buf, buf.Length, out int written, System.IntPtr.Zero) && written >= 16)
+                BitConverter.GetBytes(port).CopyTo(buf, 0);
+                BitConverter.GetBytes(16).CopyTo(buf, 4);
+                BitConverter.GetBytes(4).CopyTo(buf, 8); // USB 3.0 protocol
+                if (Native.DeviceIoControl(h, 0x22045C, buf, buf.Length, buf, buf.Length, out int written, IntPtr.Zero) && written >= 16)
                 {
-                    uint caps = System.BitConverter.ToUInt32(buf, 12);
+                    uint caps = BitConverter.ToUInt32(buf, 12);
                     // The SuperSpeed+ bit is checked before the plain SuperSpeed bit, since a
                     // faster port can set both.
                     if ((caps & 4) != 0) return "SuperSpeed+ (10 Gbit/s or faster)";
@@ -293,9 +293,9 @@ public static partial class UsbScan
                 }
                 // Fall back to the older connection query
                 buf = new byte[512];
-                System.BitConverter.GetBytes(port).CopyTo(buf, 0);
+                BitConverter.GetBytes(port).CopyTo(buf, 0);
                 // The older query answers at least 24 bytes, with the speed byte at offset 23.
-                if (Native.DeviceIoControl(h, 0x220448, buf, buf.Length, buf, buf.Length, out written, System.IntPtr.Zero) && written >= 24)
+                if (Native.DeviceIoControl(h, 0x220448, buf, buf.Length, buf, buf.Length, out written, IntPtr.Zero) && written >= 24)
                 {
                     return buf[23] switch
                     {
@@ -308,7 +308,7 @@ public static partial class UsbScan
                 }
             }
         }
-        catch (System.Exception e) { Log.Write("USB speed: " + e.Message); }
+        catch (Exception e) { Log.Write("USB speed: " + e.Message); }
         // An empty string means the speed could not be read from any interface of the hub.
         return "";
     }
