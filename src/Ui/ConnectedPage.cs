@@ -58,9 +58,9 @@ public sealed class ConnectedPage : PageBase
         System.Collections.Generic.IReadOnlyList<Attached> attached = d.Connected;
         // A device counts as storage when any of its functions is storage, so a composite device
         // with storage is included.
-        int storage = attached.Count(a => Kind.Split(a.Device.Functions).Contains("storage"));
-        // Any status other than 1 counts as needing review.
-        int review = attached.Count(a => a.Device.Status != 1);
+        int storage = attached.Count(a => Kind.Split(a.Device.Functions).Contains(Kind.Storage));
+        // Any status other than Known counts as needing review.
+        int review = attached.Count(a => a.Device.Status != Review.Known);
 
         _count.Set(d.Ready ? attached.Count.ToString() : "…", d.Ready ? null : d.Status);
         _storage.Set(storage.ToString(), storage == 0 ? null : string.Join("  ", attached.SelectMany(a => a.Session.Volumes).Select(v => v.Letter)));

@@ -95,13 +95,13 @@ public static class DeviceCard
 
         void Mark(int status) { db.SetStatus(d.Id, status); App.Touch(); }
         var review = Kit.Inline(
-            d.Status == 1 ? Kit.Ghost("Known ✓", () => { }) : Kit.Btn("Mark as known", () => Mark(1)),
-            Kit.Ghost(d.Status == 2 ? "Unknown ✓" : "Mark as unknown", () => Mark(2)),
-            Kit.Ghost("Needs review", () => Mark(0)),
+            d.Status == Review.Known ? Kit.Ghost("Known ✓", () => { }) : Kit.Btn("Mark as known", () => Mark(Review.Known)),
+            Kit.Ghost(d.Status == Review.Unknown ? "Unknown ✓" : "Mark as unknown", () => Mark(Review.Unknown)),
+            Kit.Ghost("Needs review", () => Mark(Review.Needs)),
             Kit.Ghost("Show its history", () => Kit.OpenHistory?.Invoke(d.Id)));
         // Index 2 is the "Needs review" button, so this removal depends on the order of the
         // buttons above.
-        if (d.Status == 0) review.Children.RemoveAt(2);    // it already needs review
+        if (d.Status == Review.Needs) review.Children.RemoveAt(2);    // it already needs review
 
         var alert = Kit.Check("Tell me when this device is disconnected");
         alert.IsChecked = d.AlertDisconnect;
@@ -111,7 +111,7 @@ public static class DeviceCard
 
         // Eject exists only for the devices Windows sees as removable storage, and needs the USB link, so it appears only
         // when this device is attached now. It says whether it worked; a refusal is never faked into a success.
-        if (attached is not null && Kind.Split(d.Functions).Contains("storage"))
+        if (attached is not null && Kind.Split(d.Functions).Contains(Kind.Storage))
         {
             // The handler refers to its own button, so the variable has to exist before the button
             // is created.

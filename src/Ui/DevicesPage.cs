@@ -29,7 +29,7 @@ public sealed class DevicesPage : PageBase
         _count = Kit.T("", 12.5, Kit.Dim, wrap: true); _note = Kit.T("", 12.5, Kit.Dim);
         _detail = new Border { Visibility = Visibility.Collapsed };
 
-        _statuses = Kit.Pills([("All", -1), ("Needs review", 0), ("Known", 1), ("Unknown", 2)],
+        _statuses = Kit.Pills([("All", -1), ("Needs review", Review.Needs), ("Known", Review.Known), ("Unknown", Review.Unknown)],
             -1, v => { _status = v; Reload(); });
         _search.TextChanged += (_, _) => Reload();
         _search.ToolTip = "Search by name, vendor, ID or serial number";
@@ -102,7 +102,7 @@ public sealed class DevicesPage : PageBase
             "No device matches this choice.",
             r => { _open = _shown[r].Id; ShowDetail(true); });
 
-        var needing = all.Count(d => d.Status == 0);
+        var needing = all.Count(d => d.Status == Review.Needs);
         // The bulk button appears only while at least one device still needs review.
         _allKnown.Visibility = needing > 0 ? Visibility.Visible : Visibility.Collapsed;
         var never = all.Count(d => d.FirstSeen == 0);

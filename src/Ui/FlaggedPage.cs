@@ -73,7 +73,7 @@ public sealed class FlaggedPage : PageBase
             Fmt.When(f.Ts), FlagKind.Name(f.Kind), _devices[f.DeviceId].Display, Review.Name(_devices[f.DeviceId].Status),
         })],
             (r, c) => c == 3 ? Kit.StatusColor(_devices[_rows[r].DeviceId].Status)
-                : c == 1 ? (_rows[r].Kind == "storage_keyboard" ? Kit.Bad : Kit.Watch)
+                : c == 1 ? (_rows[r].Kind == FlagKind.StorageKeyboard ? Kit.Bad : Kit.Watch)
                 : c == 0 ? Kit.Fg : Kit.Dim,
             _cleared ? "Nothing has been dismissed."
                 : "Nothing is flagged. Portside flags connections made while the PC is locked, new keyboards and network adapters, and connections at unusual hours.",

@@ -141,16 +141,16 @@ public static class Kit
     // One hue per device class: the dot beside a device, a printer's badge.
     public static SolidColorBrush KindColor(string kind) => kind switch
     {
-        "storage" => Accent, "phone" => Violet,    "printer" => Pink,
-        "camera"  => Good,   "network" => Teal,    "audio" => Blue,
-        "keyboard" => Orange, "mouse" => Watch,    "hub" => Grey,
+        Kind.Storage => Accent,  Kind.Phone => Violet,  Kind.Printer => Pink,
+        Kind.Camera => Good,     Kind.Network => Teal,  Kind.Audio => Blue,
+        Kind.Keyboard => Orange, Kind.Mouse => Watch,   Kind.Hub => Grey,
         _ => Faint,
     };
 
-    // The dot for a history event's outcome.
+    // The colour of a device's review status.
     public static SolidColorBrush StatusColor(int status) => status switch
     {
-        1 => Good, 2 => Bad, _ => Watch,
+        Review.Known => Good, Review.Unknown => Bad, _ => Watch,
     };
 
     // ---- atoms --------------------------------------------------------

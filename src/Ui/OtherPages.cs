@@ -105,7 +105,7 @@ public sealed class ControlsPage : PageBase
         // With no live data yet, an empty list is used, so the page shows "No storage device is
         // attached." rather than failing.
         var storage = (_last?.Connected ?? [])
-            .Where(a => Kind.Split(a.Device.Functions).Contains("storage")).ToList();
+            .Where(a => Kind.Split(a.Device.Functions).Contains(Kind.Storage)).ToList();
         if (storage.Count == 0)
         {
             _eject.Children.Add(Kit.T("No storage device is attached.",
