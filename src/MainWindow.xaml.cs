@@ -58,14 +58,14 @@ public sealed class MainWindow : Window
         AddPage("Settings", "\uE713", new SettingsPage());
         AddPage("Licence", "\uE8D7",  new LicencePage());
 
-        Ui.Kit.Navigate = Go;
-        Ui.Kit.OpenDevice = OpenDevice;
+        Kit.Navigate = Go;
+        Kit.OpenDevice = OpenDevice;
         // Like the other entry points, this shows the lock screen instead of navigating when the
         // app is not fully licensed.
-        Ui.Kit.OpenHistory = id => { if (!Licensing.Full) { ShowLicence(); return; } _history.ShowDevice(id); Go("History"); };
+        Kit.OpenHistory = id => { if (!Licensing.Full) { ShowLicence(); return; } _history.ShowDevice(id); Go("History"); };
 
         var side = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(22, 22, 0, 22) };
-        side.Children.Add(MainWindow.Logo(26));
+        side.Children.Add(Logo(26));
         var name = Kit.T("Portside", 19, null, true); name.Margin = new Thickness(11, 0, 0, 0); name.VerticalAlignment = VerticalAlignment.Center;
         side.Children.Add(name);
 

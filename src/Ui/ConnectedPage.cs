@@ -25,7 +25,7 @@ public sealed class ConnectedPage : PageBase
     private long _minute;
     private LiveData? _last;
 
-    public override string Title { get { return "Connected now"; } }
+    public override string Title => "Connected now";
 
     public ConnectedPage()
     {
@@ -34,7 +34,7 @@ public sealed class ConnectedPage : PageBase
         _review = new Stat("Need review");
         _pc = new Stat("This PC");
         _groups = new StackPanel();
-        _detail = new Border { Margin = new System.Windows.Thickness(0, 14, 0, 0), Visibility = System.Windows.Visibility.Collapsed };
+        _detail = new Border { Margin = new Thickness(0, 14, 0, 0), Visibility = Visibility.Collapsed };
         _open = "";
         _rev = -1;
 
@@ -55,7 +55,7 @@ public sealed class ConnectedPage : PageBase
         _minute = d.Now / 60000L;
         _last = d;
 
-        System.Collections.Generic.IReadOnlyList<Attached> attached = d.Connected;
+        IReadOnlyList<Attached> attached = d.Connected;
         // A device counts as storage when any of its functions is storage, so a composite device
         // with storage is included.
         int storage = attached.Count(a => Kind.Split(a.Device.Functions).Contains(Kind.Storage));
@@ -88,7 +88,7 @@ public sealed class ConnectedPage : PageBase
             "Nothing to show yet.", r => Open(group[r].InstanceId));
 
             var titled = Kit.Titled(Kit.Caption(Kind.Plural(kind) + "  ·  " + group.Count), table);
-            titled.Margin = new System.Windows.Thickness(0, 14, 0, 0);
+            titled.Margin = new Thickness(0, 14, 0, 0);
             _groups.Children.Add(titled);
         }
         if (attached.Count == 0)
@@ -96,7 +96,7 @@ public sealed class ConnectedPage : PageBase
             var card = Kit.Card(Kit.T(d.Ready
                 ? "No USB device is attached to this PC right now. Devices built into the PC that connect over USB inside it, such as a webcam or a Bluetooth adapter, would be listed here too."
                 : d.Status, 13, Kit.Dim, false, true), 16);
-            card.Margin = new System.Windows.Thickness(0, 14, 0, 0);
+            card.Margin = new Thickness(0, 14, 0, 0);
             _groups.Children.Add(card);
         }
 
@@ -120,15 +120,15 @@ public sealed class ConnectedPage : PageBase
         if (a is null || dev is null)
         {
             _open = "";
-            _detail.Visibility = System.Windows.Visibility.Collapsed;
+            _detail.Visibility = Visibility.Collapsed;
             return;
         }
         _detail.Child = DeviceCard.Build(dev, a, () =>
         {
             _open = "";
-            _detail.Visibility = System.Windows.Visibility.Collapsed;
+            _detail.Visibility = Visibility.Collapsed;
         });
-        _detail.Visibility = System.Windows.Visibility.Visible;
+        _detail.Visibility = Visibility.Visible;
         if (reveal) { Kit.Reveal(_detail); }
     }
 }

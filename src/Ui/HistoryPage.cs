@@ -52,7 +52,7 @@ public sealed class HistoryPage : PageBase
 
         Button export = new() { Content = "Export CSV" };
         export.Click += (_, _) => Kit.RunExport(_note, "portside-history", "rows (the whole history, not only what is filtered here)",
-            f => global::Portside.Core.Export.History(App.Data, f));
+            f => Export.History(App.Data, f));
 
         Content = Kit.Stack(14,
             Kit.Bar(Kit.Inline(_device, _periods), export, _note),
@@ -71,8 +71,7 @@ public sealed class HistoryPage : PageBase
     {
         _deviceId = deviceId;
         _days = 0;
-        var all = _periods.Children;
-        ((RadioButton)all[^1]).IsChecked = true;
+        ((RadioButton)_periods.Children[^1]).IsChecked = true;
         _rev = -1;
     }
 

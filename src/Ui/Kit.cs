@@ -84,11 +84,11 @@ public static class Kit
     public static void Apply(bool dark)
     {
         IsDark = dark;
-        foreach (var (name, dest, dark_hex, light_hex) in Palette)
+        foreach (var (name, dest, darkHex, lightHex) in Palette)
         {
             // ColorConverter throws on a malformed hex string, so every entry in Palette must
             // parse or the static constructor fails and Kit is unusable for the rest of the run.
-            var color = (Color)ColorConverter.ConvertFromString(dark ? dark_hex : light_hex);
+            var color = (Color)ColorConverter.ConvertFromString(dark ? darkHex : lightHex);
             // Only the mutable brushes are recoloured in place; code that captured Bg or Fg
             // directly sees the new hue without rebuilding, which is why they must never be
             // frozen.
@@ -383,8 +383,7 @@ public static class Kit
             // UseShellExecute is needed for a URL or ms-settings: page to go to its registered
             // handler rather than being started as an executable. The returned process may be
             // null, and it is disposed straight away because nothing waits on it.
-            var p = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-            p?.Dispose();
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception e) { Log.Write("Open link: " + e.Message); }
     }

@@ -1,6 +1,5 @@
 namespace Portside.Ui;
 
-using Portside;
 using Portside.Core;
 using static Portside.Core.Policy;
 
@@ -118,7 +117,7 @@ public sealed class ControlsPage : PageBase
             var name = Kit.T(a.Device.Display + (letters != "" ? "  (" + letters + ")" : ""), 13.5);
             // Notes are keyed by instance id and outlive each rebuild, so the last eject result
             // stays beside its drive when the list is redrawn after a revision change.
-            var note = Kit.T(_ejectNotes!.GetValueOrDefault(a.InstanceId, ""), 12.5,
+            var note = Kit.T(_ejectNotes.GetValueOrDefault(a.InstanceId, ""), 12.5,
                 fg: Kit.Bad, wrap: true);
             note.Margin = new Thickness(14, 0, 0, 0);
             // The variable is declared before it is assigned so the click handler can refer to its
@@ -248,7 +247,7 @@ public sealed class SettingsPage : PageBase
     /// </summary>
     readonly StackPanel _themes;
     readonly Table _about = new(("", 1, false), ("", 3, false));
-    readonly Button _import = new() { Content = "Read Windows' records again", HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+    readonly Button _import = new() { Content = "Read Windows' records again", HorizontalAlignment = HorizontalAlignment.Left };
     bool _loaded;
     int _rev = -1;
 
@@ -258,7 +257,7 @@ public sealed class SettingsPage : PageBase
 
     public SettingsPage()
     {
-        var save = new Button { Content = "Save", HorizontalAlignment = System.Windows.HorizontalAlignment.Left, MinWidth = 96 };
+        var save = new Button { Content = "Save", HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 96 };
         save.Click += (_, _) => Save();
         _import.Click += async (_, _) =>
         {
@@ -376,7 +375,7 @@ public sealed class SettingsPage : PageBase
     // A setting's label with its value as an editable box and the words it belongs with.
     static FrameworkElement Line(params object[] parts)
     {
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
         foreach (var p in parts)
         {
             // Parts other than elements must be strings; anything else makes the cast throw.
