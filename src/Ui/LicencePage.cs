@@ -30,24 +30,9 @@ public sealed class LicencePage : PageBase
     /// </summary>
     private bool _busy;
 
-    public override string Title { get { return "Licence"; } }
+    public override string Title => "Licence";
 
-    private static Button Btn(string text)
-    {
-        var b = new Button { Content = text, Margin = new Thickness(0, 0, 10, 0) };
-        return b;
-    }
-
-    private static StackPanel Line(params UIElement[] kids)
-    {
-        var s = new StackPanel { Orientation = Orientation.Horizontal };
-        foreach (UIElement k in kids)
-        {
-            if (k is FrameworkElement f) { f.VerticalAlignment = VerticalAlignment.Center; }
-            s.Children.Add(k);
-        }
-        return s;
-    }
+    private static Button Btn(string text) => new() { Content = text, Margin = new Thickness(0, 0, 10, 0) };
 
     public LicencePage()
     {
@@ -72,14 +57,14 @@ public sealed class LicencePage : PageBase
         _key.Margin = new Thickness(0, 0, 10, 0);
         _keyPanel = Kit.Stack(12,
             Kit.T("Enter the licence key from your purchase email to unlock everything on this PC.", 13, Kit.Dim, false, true),
-            Line(_key, _activate, _buy));
-        _ownerPanel = Kit.Stack(0, Line(_check, _deactivate, _manage));
+            Kit.Inline(_key, _activate, _buy));
+        _ownerPanel = Kit.Stack(0, Kit.Inline(_check, _deactivate, _manage));
 
         _activate.Click += async (_, _) => await Activate();
         // Enter in the key box goes through the same Busy guard as the button.
         _key.KeyDown += async (_, e) => { if (e.Key == Key.Enter) { await Activate(); } };
-        _buy.Click += (_, _) => Open(Licensing.StoreUrl);
-        _manage.Click += (_, _) => Open(Licensing.ManageUrl);
+        _buy.Click += (_, _) => Kit.Open(Licensing.StoreUrl);
+        _manage.Click += (_, _) => Kit.Open(Licensing.ManageUrl);
         _check.Click += async (_, _) => await Check();
         _deactivate.Click += async (_, _) => await Deactivate();
         _updateCheck.Click += async (_, _) => await CheckUpdate();
@@ -100,7 +85,7 @@ public sealed class LicencePage : PageBase
             Kit.Titled("What a licence includes",
                 Kit.Stack(12, prices,
                     Kit.T("Portside is free to try for 14 days with every feature. After that it needs a licence: without one it stops logging and alerting and shows only a trial-ended screen. What it has already recorded stays on this PC and is there again once a key is entered.", 12, Kit.Faint, false, true))),
-            Kit.Titled("Updates", Kit.Stack(12, _updateText, Line(_updateCheck, _install))));
+            Kit.Titled("Updates", Kit.Stack(12, _updateText, Kit.Inline(_updateCheck, _install))));
 
         _updateText.Text = "You have version " + Licensing.Version + ".";
         _install.Visibility = Visibility.Collapsed;
@@ -167,18 +152,6 @@ public sealed class LicencePage : PageBase
         _note.Text = text;
         _note.Foreground = problem ? Kit.Bad : Kit.Good;
         _note.Visibility = text == "" ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    private static void Open(string url)
-    {
-        try
-        {
-            var p = new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true };
-            // The started process is disposed straight away; the link opens in the default handler
-            // and nothing here waits for it.
-            System.Diagnostics.Process.Start(p)?.Dispose();
-        }
-        catch (Exception e) { Log.Write("Open link: " + e.Message); }
     }
 
     private async Task Busy(Func<Task> action)
