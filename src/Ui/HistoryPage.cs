@@ -63,7 +63,7 @@ public sealed class HistoryPage : PageBase
     }
 
     /// <summary>
-    /// This selects the last period pill, which is assumed to be the all-time choice. Setting it
+    /// This selects the last period pill, All, which is the all-time choice. Setting it
     /// may call Reload through the pill callback. Resetting _rev makes the next Update reload even
     /// if the data has not changed.
     /// </summary>

@@ -268,8 +268,7 @@ public sealed class SettingsPage : PageBase
                 // The four import counts are added up for the message; a failure is reported in
                 // the note instead of propagating, and the button is re-enabled either way.
                 var stats = await Task.Run(() => Importer.Run(App.Data!));
-                // Touch follows the import, presumably to signal that records changed; what it
-                // does is not shown here.
+                // Touch makes the pages reload with the new records.
                 App.Touch();
                 _importNote.Text = $"Done. {stats.Registry + stats.Usbstor + stats.SetupLog + stats.EventLog:N0} new dated records " +
                                    "were added; nothing already recorded was changed or duplicated.";
@@ -395,8 +394,8 @@ public sealed class SettingsPage : PageBase
         var devices = App.Data!.Devices(now);
         var sessions = App.Data.Count("sessions");
         var import = App.Data.GetState<ImportStats>("import");
-        // Passing 0 as the start appears to return sessions from the beginning, with the earliest
-        // taken from the end of the list; the ordering is assumed from this use.
+        // From 0 is the whole history; Sessions lists the newest first, so the last is the
+        // earliest.
         var since = App.Data.Sessions(0, now, 0).LastOrDefault();
         _about.SetRows([
             ["Version", Licensing.Version],
