@@ -44,8 +44,8 @@ public static class DeviceCard
             // A capacity of zero means there is no size to report, so that drive gets a single
             // line and no free-space line.
             if (v.Capacity == 0) { yield return ["Drive " + v.Letter, "No media, or the volume could not be read"]; continue; }
-            var who = v.Label == "" ? "no label" : "\"" + v.Label + "\"";
-            yield return ["Drive " + v.Letter, $"{who}, {v.Fs}, {Fmt.Size(v.Capacity)}"];
+            var label = v.Label == "" ? "no label" : "\"" + v.Label + "\"";
+            yield return ["Drive " + v.Letter, $"{label}, {v.Fs}, {Fmt.Size(v.Capacity)}"];
             yield return ["Free space",
                 $"{Fmt.Size(v.FreeConnect)} when connected; {Fmt.Size(v.FreeLast)} {(over ? "when last read before it was disconnected" : "now")} " +
                 $"({Fmt.Delta(v.FreeConnect, v.FreeLast)}" +

@@ -112,15 +112,15 @@ public sealed class HistoryPage : PageBase
         long from = _days == 0 ? 0 : _days == 1 ? Fmt.Unix(DateTime.Today) : now - _days * 86_400_000L;
         // A row is kept only if its device is in the current device map and matches the chosen
         // type. An empty _kind accepts every type.
-        bool One(long id) => _devices.TryGetValue(id, out Device? d) && (_kind == "" || d.Kind == _kind);
+        bool Matches(long id) => _devices.TryGetValue(id, out Device? d) && (_kind == "" || d.Kind == _kind);
         List<(long ts, Session? s, ImportRow? i)> joined = App.Data.Sessions(from, now, _deviceId)
-            .Where(s => One(s.DeviceId)).Select(s => (s.ConnectTs, s, (ImportRow?)null)).ToList();
+            .Where(s => Matches(s.DeviceId)).Select(s => (s.ConnectTs, s, (ImportRow?)null)).ToList();
         // This is counted before the Windows records are appended, so the summary can report
         // connections and dated records separately. Both counts are taken before the cut to
         // MaxRows.
         int connections = joined.Count;
         if (_imports.IsChecked == true)
-            joined.AddRange(App.Data.Imports(_deviceId).Where(i => i.Ts >= from && One(i.DeviceId))
+            joined.AddRange(App.Data.Imports(_deviceId).Where(i => i.Ts >= from && Matches(i.DeviceId))
                 .Select(i => (i.Ts, (Session?)null, (ImportRow?)i)));
         joined = joined.OrderByDescending(r => r.ts).ToList();
         // Sessions and Windows records are merged on one timestamp, newest first, and only then
