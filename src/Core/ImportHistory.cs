@@ -2,7 +2,6 @@ using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace Portside.Core;
 

@@ -1,7 +1,6 @@
 namespace Portside.Core;
 
 using System.Collections.Concurrent;
-using Microsoft.Win32;
 
 /// <summary>
 /// The service. It registers with the Plug and Play manager, turns arrivals into devices and
