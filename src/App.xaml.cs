@@ -34,6 +34,9 @@ public partial class App : Application
         var args = e.Args;
         var data = Array.IndexOf(args, "--data");
         if (data >= 0 && data + 1 < args.Length) Paths.DataDir = args[data + 1];
+        // Status asks the client only once its first minute after the PC's start has passed, so the
+        // licence (under the data folder) is read here, before anything asks Licensing.Full.
+        Licensing.Reload();
         var policy = Array.IndexOf(args, "--policy");
         if (policy >= 0)
         {
